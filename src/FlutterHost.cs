@@ -14,7 +14,10 @@ namespace FenvaRa.Native;
 sealed class FlutterHost : Form
 {
     public bool SmokeSucceeded { get; private set; }
-    private static readonly Uri Origin = new("https://fenvara.example");
+    /// <summary>
+    /// FENVARA_ORIGIN points the program at another copy of the site, such as a local one.
+    /// </summary>
+    internal static readonly Uri Origin = new(Environment.GetEnvironmentVariable("FENVARA_ORIGIN") ?? "https://fenvara.example");
     private const int VersionCode = 24;
     private const string Version = "0.10.0-beta";
     private readonly string storage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenvaRa");
@@ -141,7 +144,7 @@ sealed class FlutterHost : Form
             controller,
             Handle,
             unchecked((uint)message.Msg),
-            unchecked((UIntPtr)message.WParam),
+            (nuint)(nint)message.WParam,
             message.LParam,
             out var result))
         {
@@ -289,7 +292,7 @@ sealed class FlutterHost : Form
         try
         {
             using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(storage, "shared-progress.json")));
-            progress.AddRange(document.RootElement.EnumerateArray().Select(entry => entry.Clone()));
+            progress.AddRange(document.RootElement.EnumerateArray().Select(entry => (object?)entry.Clone()));
         }
         catch (Exception exception) when (exception is IOException or JsonException)
         {
@@ -353,7 +356,7 @@ sealed class FlutterHost : Form
         else if (path.StartsWith("/api/auth.php?", StringComparison.Ordinal)) vault.Clear();
         // The body is parsed before the status check so a server "error" message can be surfaced
         // to the UI.
-        await using var stream = await response.Content.ReadAsStreamAsync(lifetime.Token);
+        using var stream = await response.Content.ReadAsStreamAsync(lifetime.Token);
         using var document = await JsonDocument.ParseAsync(stream, cancellationToken: lifetime.Token);
         if (!response.IsSuccessStatusCode)
         {

@@ -1,0 +1,3 @@
+namespace FenvaRa.Native;
+
+internal record AccountUser(string Username);
