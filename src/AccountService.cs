@@ -20,7 +20,7 @@ internal sealed class AccountService
         var token = vault.Load();
         if (token is not null)
         {
-            handler.CookieContainer.Add(FlutterHost.Origin, new Cookie("fenvara_session", token, "/", FlutterHost.Origin.Host));
+            handler.CookieContainer.Add(FlutterHost.Origin, new Cookie("fenvara_session", token, "/"));
         }
     }
 

@@ -70,7 +70,7 @@ sealed class FlutterHost : Form
         var token = vault.Load();
         if (token is not null)
         {
-            handler.CookieContainer.Add(Origin, new Cookie("fenvara_session", token, "/", Origin.Host));
+            handler.CookieContainer.Add(Origin, new Cookie("fenvara_session", token, "/"));
         }
         // The engine starts on Shown, once Handle exists, because the Flutter window is parented
         // to it.

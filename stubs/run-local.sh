@@ -8,6 +8,8 @@ server=$!
 trap 'kill $server' EXIT
 read -r origin <&3
 export FENVARA_ORIGIN=$origin
+# Keeps Debian's libmpv on X11 with a software GL renderer (see README).
+export force_gl_renderer=${force_gl_renderer:-Xvfb}
 echo "API : $origin" >&2
 exe="$here/../src/bin/Debug/net48/FenvaRa.exe"
 if [ -n "${DISPLAY:-}" ]; then mono "$exe" "$@"; else xvfb-run -a mono "$exe" "$@"; fi
