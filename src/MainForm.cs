@@ -12,9 +12,9 @@ internal sealed class MainForm : Form
     private readonly bool embedded;
     private readonly ProgressStore store = new();
     private readonly PlayerVideoSurface surface = new() { Dock = DockStyle.Fill, BackColor = Color.Black };
-    private readonly FlowLayoutPanel bar = new() { Dock = DockStyle.Bottom, AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Padding = new Padding(8) };
-    private readonly TrackBar seek = new() { TickStyle = TickStyle.None, Width = 320, Maximum = 0 };
-    private readonly TrackBar volume = new() { TickStyle = TickStyle.None, Width = 110, Maximum = 100, Value = 100 };
+    private readonly FlowLayoutPanel bar = new() { Dock = DockStyle.Bottom, AutoSize = true, WrapContents = false, BackColor = Color.FromArgb(20, 47, 73), Padding = new Padding(8) };
+    private readonly TrackBar seek = new() { TickStyle = TickStyle.None, Width = 320, Maximum = 0, BackColor = Color.FromArgb(20, 47, 73) };
+    private readonly TrackBar volume = new() { TickStyle = TickStyle.None, Width = 110, Maximum = 100, Value = 100, BackColor = Color.FromArgb(20, 47, 73) };
     private readonly Label time = new() { AutoSize = true, ForeColor = Color.White, Text = "0:00 / 0:00", Margin = new Padding(6, 10, 6, 0) };
     private readonly Label status = new() { AutoSize = true, ForeColor = Color.FromArgb(189, 210, 230), Margin = new Padding(6, 10, 6, 0) };
     private readonly System.Windows.Forms.Timer poll = new() { Interval = 250 };
