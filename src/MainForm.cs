@@ -110,6 +110,9 @@ internal sealed class MainForm : Form
         next.Visible = HasNextEpisode;
         saga.Visible = HasSaga;
         mpv = new MpvPlayer(surface.Handle, anime);
+        // Pointer events go to the surface rather than mpv's own window, so that a double-click
+        // toggles fullscreen.
+        mpv.SetProperty("input-cursor", "no");
         if (preferences.ValueKind == JsonValueKind.Object)
         {
             // Absent or unreadable preferences leave the player's defaults.
