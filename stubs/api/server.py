@@ -189,6 +189,11 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(content)
 
+    def end_headers(self):
+        # Every answer closes its connection and says so, so that no client reuses it.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def log_message(self, format, *args):
         pass
 
