@@ -56,8 +56,8 @@ internal sealed class MainForm : Form
             }.Concat(tracks.Where(track => track.Type == "sub")
                 .Select(track => Item(TrackName(track), !mpv.AutomaticSubtitles && track.Selected, () => mpv.SelectSubtitle(track.Id))));
         });
-        // Switching version closes the player; FlutterHost reopens it on the chosen version at
-        // the same position and pause state.
+        // Switching version closes the player; the result carries the version, position and
+        // pause state so that the UI can reopen the title where it was.
         versions = AddMenu("Versions", () => PlaybackVersions.Select(version => Item(version.Label, false, () =>
         {
             VersionRequested = version.Id;
