@@ -32,6 +32,11 @@ static void *callback_user_data;
 static pthread_t reader;
 static pthread_mutex_t output = PTHREAD_MUTEX_INITIALIZER;
 
+static void *deliver(void *message) {
+    callback(callback_messenger, message, callback_user_data);
+    return NULL;
+}
+
 static void *read_calls(void *unused) {
     char *line = NULL;
     size_t capacity = 0;
@@ -45,8 +50,12 @@ static void *read_calls(void *unused) {
         long *response = malloc(sizeof *response);
         *response = number;
         Message message = {sizeof message, channel_name, (const uint8_t *)line, (size_t)length, response};
-        /* The host copies the payload before returning, so the line buffer can be reused. */
-        callback(callback_messenger, &message, callback_user_data);
+        /* Each call is handed over from a thread that ends with it: once the runtime has entered a
+           thread, it waits for it at exit, and this one stays blocked on stdin. The host copies
+           the payload before returning, so the line buffer can be reused. */
+        pthread_t courier;
+        pthread_create(&courier, NULL, deliver, &message);
+        pthread_join(courier, NULL);
     }
     free(line);
     return NULL;
