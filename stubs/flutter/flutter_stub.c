@@ -80,12 +80,10 @@ void FlutterDesktopMessengerSetCallback(void *messenger, const char *channel, Me
     snprintf(channel_name, sizeof channel_name, "%s", channel);
     callback_messenger = messenger;
     callback_user_data = user_data;
-    /* Calls start flowing once the first callback is registered. */
-    if (callback == NULL && handler != NULL) {
-        callback = handler;
-        pthread_create(&reader, NULL, read_calls, NULL);
-    }
+    bool first = callback == NULL;
     callback = handler;
+    /* Calls start flowing once the first callback is registered. */
+    if (first && handler != NULL) pthread_create(&reader, NULL, read_calls, NULL);
 }
 
 void FlutterDesktopMessengerSendResponse(void *messenger, void *response, const uint8_t *data, size_t length) {
