@@ -572,7 +572,9 @@ sealed class FlutterHost : Form
         }
         catch (Exception)
         {
+            // The task is left faulted so that update.check and update.action start it again.
             updateLabel = "Réessayer la mise à jour";
+            throw;
         }
     }
 

@@ -269,7 +269,8 @@ internal sealed class MpvPlayer : IDisposable
 
     private static string? MpvGetPropertyString(nint context, string name)
     {
-        nint value = MpvGetPropertyStringNative(context, name);
+        // A disposed player has no context left; it reads as an unreadable property.
+        nint value = context == nint.Zero ? nint.Zero : MpvGetPropertyStringNative(context, name);
         if (value == nint.Zero)
         {
             return null;

@@ -46,6 +46,11 @@ public sealed class PlayerTests(Site site)
         player.Load(Sample);
         Until(() => player.Tracks, tracks => tracks.Count == 4);
         Assert.Equal("Français forcés", SelectedTitle(player, "sub"));
+        // A disposed player reads as stopped, without tracks or properties.
+        player.Dispose();
+        Assert.False(player.Paused || player.Buffering);
+        Assert.Empty(player.Tracks);
+        Assert.Null(player.Property("pause"));
     }
 
     [Fact]

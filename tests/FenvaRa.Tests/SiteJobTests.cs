@@ -52,22 +52,32 @@ public sealed class SiteJobTests(Site site)
     }
 
     [Fact]
-    public void Update_check_offers_the_release_and_downloads_its_installer()
+    public void Update_check_offers_the_release_and_downloads_its_installer_again_after_a_failure()
     {
         var home = Site.NewFolder();
+        var installer = Path.Combine(home, "FenvaRa", "FenvaRa-0.11.0-beta-setup.exe");
+        // A folder where the partial download goes makes the first attempts fail.
+        Directory.CreateDirectory(installer + ".part");
         using var program = new NativeSession(home);
-
-        var offer = program.Call("update.check")[0];
-        Assert.Equal("0.11.0-beta", offer.GetProperty("version").GetString());
-        Assert.Equal("Lecteur plus rapide et reprise de la lecture.", offer.GetProperty("notes").GetString());
-        for (int attempt = 0; attempt < 100 && offer.GetProperty("action").GetString() != "Installer la mise à jour"; attempt++)
+        JsonElement Offer(string action)
         {
-            Thread.Sleep(200);
-            offer = program.Call("update.check")[0];
+            var offer = program.Call("update.check")[0];
+            for (int attempt = 0; attempt < 100 && offer.GetProperty("action").GetString() != action; attempt++)
+            {
+                Thread.Sleep(200);
+                offer = program.Call("update.check")[0];
+            }
+            Assert.Equal(action, offer.GetProperty("action").GetString());
+            return offer;
         }
 
-        Assert.Equal("Installer la mise à jour", offer.GetProperty("action").GetString());
-        Assert.Equal(262144, new FileInfo(Path.Combine(home, "FenvaRa", "FenvaRa-0.11.0-beta-setup.exe")).Length);
+        var failed = Offer("Réessayer la mise à jour");
+        Assert.Equal("0.11.0-beta", failed.GetProperty("version").GetString());
+        Assert.Equal("Lecteur plus rapide et reprise de la lecture.", failed.GetProperty("notes").GetString());
+        Directory.Delete(installer + ".part");
+        program.Call("update.action");
+        Offer("Installer la mise à jour");
+        Assert.Equal(262144, new FileInfo(installer).Length);
     }
 
     [Fact]
