@@ -1,14 +1,12 @@
 using System.Globalization;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 
 namespace FenvaRa.Native;
 
 internal sealed class MpvPlayer : IDisposable
 {
     [DllImport("libmpv-2.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "mpv_create")]
-    private static extern nint MpvCreateEntry();
+    private static extern nint MpvCreate();
 
     [DllImport("libmpv-2.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "mpv_set_option_string")]
     private static extern int MpvSetOptionString(nint context,
@@ -49,7 +47,7 @@ internal sealed class MpvPlayer : IDisposable
         {
             throw new ArgumentException("Fenêtre vidéo absente.");
         }
-        handle = MpvCreateEntry();
+        handle = MpvCreate();
         if (handle == nint.Zero)
         {
             throw new InvalidOperationException("Impossible d’initialiser libmpv.");
@@ -156,7 +154,7 @@ internal sealed class MpvPlayer : IDisposable
                 if ((type is "audio" or "sub")
                     && int.TryParse(MpvGetPropertyString(handle, prefix + "id"), out int id))
                 {
-                    tracks.Add(new MpvTrack(id, type!,
+                    tracks.Add(new MpvTrack(id, type,
                         MpvGetPropertyString(handle, prefix + "lang") ?? "",
                         MpvGetPropertyString(handle, prefix + "title") ?? "",
                         MpvGetPropertyString(handle, prefix + "selected") == "yes",
@@ -196,7 +194,7 @@ internal sealed class MpvPlayer : IDisposable
         // Picking a track by hand turns automatic selection off so later catalogue changes leave
         // it alone.
         AutomaticSubtitles = false;
-        Check(MpvSetPropertyString(handle, "sid", id?.ToString() ?? "no"), "Sous-titres");
+        Check(MpvSetPropertyString(handle, "sid", id.ToString()), "Sous-titres");
     }
 
     public void UseSubtitleMode(bool complete)
