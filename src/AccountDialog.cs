@@ -20,10 +20,10 @@ internal sealed class AccountDialog : Form
         Font = new Font("Segoe UI", 11);
         Controls.Add(new Label { Text = "Votre compte FenvaRa", Location = new Point(30, 24), Size = new Size(420, 37), Font = new Font("Segoe UI", 19, FontStyle.Bold) });
         message.Location = new Point(30, 68); message.Size = new Size(420, 42); Controls.Add(message);
-        foreach (var control in new Control[] { username, password })
+        foreach (var control in new[] { username, password })
         {
             control.Size = new Size(420, 36); control.BackColor = Color.FromArgb(25, 55, 82); control.ForeColor = Color.White;
-            ((TextBox)control).BorderStyle = BorderStyle.FixedSingle; Controls.Add(control);
+            control.BorderStyle = BorderStyle.FixedSingle; Controls.Add(control);
         }
         username.Location = new Point(30, 120); password.Location = new Point(30, 164);
         submit.Location = new Point(30, 214); submit.Size = new Size(420, 40); submit.FlatAppearance.BorderSize = 0;
