@@ -8,7 +8,7 @@ internal interface IUpdateProcess : IDisposable
     bool HasExited { get; }
 
     /// <summary>
-    /// Solicita encerramento sem matar imediatamente.
+    /// Asks the process to close rather than killing it at once.
     /// </summary>
     bool RequestClose();
 }
